@@ -305,7 +305,7 @@ namespace PLRatingWorkstation
                     if (efsInstance == null)
                     {
                         CacheItemPolicy cachePolicy = new CacheItemPolicy() { SlidingExpiration = new TimeSpan(0, 5, 0) };
-                        efsInstance = (TNowCliLib.EFS)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BBE32004-53DD-11DB-8AC3-00187168F89C")));
+                        efsInstance = (TNowCliLib.IEFS)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BBE32004-53DD-11DB-8AC3-00187168F89C")));
                         efsInstance.Resume(string.Empty);
                         cache.Add(instanceKey, efsInstance, cachePolicy);
                     }
