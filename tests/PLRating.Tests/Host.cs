@@ -24,7 +24,6 @@ namespace PLRating.Tests
     static class Host
     {
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
-        public const string InstallerKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Telverel\PLRating";
         public const string ConsumersPath = @"SOFTWARE\Telverel\PLRating\ServiceRootUrlConsumers";
         public const string ConsumersKey = @"HKEY_LOCAL_MACHINE\" + ConsumersPath;
         public static readonly string ServiceLog = Path.Combine(Folder, "Logs", "PLRatingInstallerService.log");
