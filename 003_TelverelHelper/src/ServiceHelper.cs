@@ -67,14 +67,7 @@ namespace Telverel.Helper {
       Logger.LogMethodEntry($"hostName: {hostName}, port: {port}, serviceName: {serviceName}");
       var status = StatusCode.BindingFailed;
       try {
-        if(isMono) {
-          File.Delete(MonoBindingFile(port, ".cer"));
-          File.Delete(MonoBindingFile(port, ".pvk"));
-        } else {
-          Netsh($"http delete urlacl url={ServiceUrl(hostName, port, serviceName)}", false);
-          Netsh($"http delete sslcert ipport=0.0.0.0:{port}", false);
-        }
-        Logger.Log("Removed the binding of port " + port);
+        Unbind(hostName, port, serviceName);
 
         status = StatusCode.RegistryFailed;
         using(var key = Registry.LocalMachine.OpenSubKey(REGISTRY_PATH, true)) {
@@ -187,13 +180,23 @@ namespace Telverel.Helper {
           File.WriteAllBytes(MonoBindingFile(port, ".pvk"), pvk.ToArray());
         }
       } else {
-        Netsh($"http delete sslcert ipport=0.0.0.0:{port}", false);
+        Unbind(hostName, port, serviceName);
         Netsh($"http add sslcert ipport=0.0.0.0:{port} certhash={certificate.Thumbprint} appid={typeof(ServiceHelper).GUID:B}", true);
         // Everyone may listen below the service's URL, so the workstation can run as the logged-on user.
-        Netsh($"http delete urlacl url={ServiceUrl(hostName, port, serviceName)}", false);
         Netsh($"http add urlacl url={ServiceUrl(hostName, port, serviceName)} sddl=D:(A;;GX;;;WD)", true);
       }
       Logger.Log($"Bound certificate {certificate.Thumbprint} to port {port}");
+    }
+
+    private static void Unbind(string hostName, string port, string serviceName) {
+      if(isMono) {
+        File.Delete(MonoBindingFile(port, ".cer"));
+        File.Delete(MonoBindingFile(port, ".pvk"));
+      } else {
+        Netsh($"http delete urlacl url={ServiceUrl(hostName, port, serviceName)}", false);
+        Netsh($"http delete sslcert ipport=0.0.0.0:{port}", false);
+      }
+      Logger.Log("Removed the binding of port " + port);
     }
 
     private static void Netsh(string arguments, bool mustSucceed) {
