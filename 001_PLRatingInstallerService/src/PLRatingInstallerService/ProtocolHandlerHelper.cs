@@ -177,22 +177,22 @@ namespace PLRatingInstallerService
                 {
                     doc = XDocument.Load(reader);
                 }
-                var rdfRdfNode = doc.Descendants(RDF + "Seq");
-                if (!rdfRdfNode.Elements().Any(e => { return e.Attribute(RDF + "resource").Value == "urn:scheme:" + protocolHandlerName; }))
+                var rdfSeqNodes = doc.Descendants(RDF + "Seq");
+                if (!rdfSeqNodes.Elements().Any(e => { return e.Attribute(RDF + "resource").Value == "urn:scheme:" + protocolHandlerName; }))
                 {
                     var rdfNode = new XElement(RDF + "li");
                     rdfNode.SetAttributeValue(RDF + "resource", "urn:scheme:" + protocolHandlerName);
-                    rdfRdfNode.First().Add(rdfNode);
+                    rdfSeqNodes.First().Add(rdfNode);
                 }
 
                 var rdfNodes = doc.Descendants(RDF + "RDF");
                 var rdfDescNode = doc.Descendants(RDF + "Description");
                 if (rdfDescNode.Any(x => x.Attribute(RDF + "about").Value == "urn:scheme:handler:" + protocolHandlerName))
                 {
-                    var appellNodes = rdfDescNode.Where(x => x.Attribute(RDF + "about").Value == "urn:scheme:handler:" + protocolHandlerName);
+                    var handlerNodes = rdfDescNode.Where(x => x.Attribute(RDF + "about").Value == "urn:scheme:handler:" + protocolHandlerName);
 
-                    appellNodes.Attributes(NC + "useSystemDefault").FirstOrDefault().Value = "true";
-                    appellNodes.Attributes(NC + "alwaysAsk").FirstOrDefault().Value = "false";
+                    handlerNodes.Attributes(NC + "useSystemDefault").FirstOrDefault().Value = "true";
+                    handlerNodes.Attributes(NC + "alwaysAsk").FirstOrDefault().Value = "false";
                 }
                 else
                 {
