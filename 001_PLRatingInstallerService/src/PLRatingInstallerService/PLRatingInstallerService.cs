@@ -350,7 +350,7 @@ namespace PLRatingInstallerService
             // hours until OnStop disposes the timer.
             TimeSpan updateTimeSpan = new TimeSpan(24, 0, 0); // 1 day
             updateTimer = new System.Timers.Timer(updateTimeSpan.TotalMilliseconds);
-            updateTimer.Elapsed += UpdateTime_Elapsed;
+            updateTimer.Elapsed += UpdateTimer_Elapsed;
             updateTimer.Enabled = true;
         }
 
@@ -358,7 +358,7 @@ namespace PLRatingInstallerService
         /// Runs on a thread-pool thread; exceptions are caught and logged so one failed refresh
         /// does not take down the process and the next tick still runs.
         /// </summary>
-        private void UpdateTime_Elapsed(object sender, ElapsedEventArgs e)
+        private void UpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             log.Debug("Update timer elapsed");
 
