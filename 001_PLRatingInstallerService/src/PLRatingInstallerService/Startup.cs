@@ -14,7 +14,7 @@ namespace PLRatingInstallerService
         {
             var config = new HttpConfiguration();
 
-            if (Container is IContainer)
+            if (Container != null)
             {
                 config.DependencyResolver = new StructureMapDependencyResolver(Container);
             }
